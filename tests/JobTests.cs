@@ -82,5 +82,24 @@ namespace IntelSSD2500rFW.Tests
 			Assert.Contains(" R Release Notes", log);
 			Assert.Equal(log.IndexOf("Release Notes"), log.LastIndexOf("Release Notes"));
 		}
+
+		[Fact]
+		public void FirmwareCheckFindsLXDiUpToDate()
+		{
+			Assert.Equal(1, Run(Drive("Device Model:     INTEL SSD 2500r\nFirmware Version: LXDi\n"), "-l"));
+			Assert.Contains("R Device Model:     INTEL SSD 2500r", LogText);
+			Assert.Contains("Existing firmware version LXDi is up-to-date.", LogText);
+			Assert.False(HelperDirectoryLeft);
+		}
+
+		[Fact]
+		public void FirmwareCheckErrors()
+		{
+			Assert.Equal(5, Run(Drive("Firmware Version: LZZi\n"), "-l"));
+			Assert.Equal(3, Run(null, "-l"));
+			Assert.Contains("smartctl64.exe returned error code 2.", LogText);
+			Assert.Equal(3, Run(Drive("Device Model:     INTEL SSD 2500r\n"), "-l"));
+			Assert.False(HelperDirectoryLeft);
+		}
 	}
 }
