@@ -101,5 +101,17 @@ namespace IntelSSD2500rFW.Tests
 			Assert.Equal(3, Run(Drive("Device Model:     INTEL SSD 2500r\n"), "-l"));
 			Assert.False(HelperDirectoryLeft);
 		}
+
+		[Fact]
+		public void FirmwareUpdateMovesLWDiToLXDi()
+		{
+			string drive = Drive("Device Model:     INTEL SSD 2500r\nFirmware Version: LWDi\n");
+
+			Assert.Equal(0, Run(drive, "-l"));
+			Assert.Contains("Firmware installation successful.", LogText);
+			Assert.Contains("Firmware Version: LXDi", File.ReadAllText(drive));
+			Assert.Equal(1, Run(drive, "-l"));
+			Assert.False(HelperDirectoryLeft);
+		}
 	}
 }
