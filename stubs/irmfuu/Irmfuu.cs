@@ -24,7 +24,7 @@ namespace Irmfuu
 			// IRMFUU_<from>_<to>
 			string[] versions = Path.GetFileNameWithoutExtension(modules[0]).Split('_');
 			string drive = Environment.GetEnvironmentVariable("SSD_DEVICE");
-			string[] lines = !string.IsNullOrEmpty(drive) && File.Exists(drive) ? File.ReadAllLines(drive) : new string[0];
+			string[] lines = File.Exists(drive) ? File.ReadAllLines(drive) : new string[0];
 
 			for (int i = 0; i < lines.Length; i++)
 			{

@@ -13,7 +13,7 @@ namespace Smartctl
 			string device = args.Length > 0 ? args[args.Length - 1] : string.Empty;
 			string drive = Environment.GetEnvironmentVariable("SSD_DEVICE");
 
-			if (string.IsNullOrEmpty(drive) || !File.Exists(drive))
+			if (!File.Exists(drive))
 			{
 				Console.WriteLine("Smartctl open device: {0} failed: No such device", device);
 				return 2;
