@@ -232,9 +232,9 @@ namespace IntelSSD2500rFW
 
 								// True means the updater exited in time; on false it is left
 								// running while its directory is cleaned up.
-								bool forceExit = process.WaitForExit(30 * 1000);
+								bool exited = process.WaitForExit(30 * 1000);
 
-								if (!forceExit)
+								if (!exited)
 								{
 									Log.Write("{0} timed out after 30 seconds.", "", LogLevel.Error, Path.GetFileName(smartmonToolPath));
 									return ERROR_TOOL_FAILURE;
