@@ -339,7 +339,7 @@ namespace IntelSSD2500rFW
 
 				int bytesRead;
 
-				while ((bytesRead = resourceStream.Read(buffer, 0, 4096)) > 0)
+				while ((bytesRead = resourceStream.Read(buffer, 0, buffer.Length)) > 0)
 				{
 					outputFile.Write(buffer, 0, bytesRead);
 				}
