@@ -98,23 +98,23 @@ namespace IntelSSD2500rFW
 					return ERROR_EXCEPTION;
 				}
 
-				string smartmonToolPath = Path.Combine(targetDirectory, smartTool);
+				string toolPath = Path.Combine(targetDirectory, smartTool);
 
-				if (!File.Exists(smartmonToolPath))
-					ExtractEmbeddedResource(string.Format("IntelSSD2500rFW.{0}", smartTool), smartmonToolPath);
+				if (!File.Exists(toolPath))
+					ExtractEmbeddedResource(string.Format("IntelSSD2500rFW.{0}", smartTool), toolPath);
 
-				if (!File.Exists(smartmonToolPath))
+				if (!File.Exists(toolPath))
 				{
-					Log.Write("File extract failed to \"{0}\".", "", LogLevel.Error, smartmonToolPath);
+					Log.Write("File extract failed to \"{0}\".", "", LogLevel.Error, toolPath);
 					return ERROR_EXCEPTION;
 				}
 
-				Log.Write("Extract successful to {0}. Getting HDD model and FW version.", "", LogLevel.Informative, smartmonToolPath);
+				Log.Write("Extract successful to {0}. Getting HDD model and FW version.", "", LogLevel.Informative, toolPath);
 
 				// Run smartctl to get info
 				Process process = new Process();
 
-				process.StartInfo.FileName = smartmonToolPath;
+				process.StartInfo.FileName = toolPath;
 				// The drive path is fixed, so only the first disk is queried.
 				process.StartInfo.Arguments = "-x -T verypermissive /dev/sda";
 				process.StartInfo.UseShellExecute = false;
@@ -183,14 +183,14 @@ namespace IntelSSD2500rFW
 								// The variable is reused for the updater path; the updater looks
 								// for its module in the FirmwareModules subfolder, which is why
 								// that folder is created next.
-								smartmonToolPath = Path.Combine(targetDirectory, "irmfuu_7.0.2_win32.exe");
+								toolPath = Path.Combine(targetDirectory, "irmfuu_7.0.2_win32.exe");
 
-								if (!File.Exists(smartmonToolPath))
-									ExtractEmbeddedResource("IntelSSD2500rFW.irmfuu_7.0.2_win32.exe", smartmonToolPath);
+								if (!File.Exists(toolPath))
+									ExtractEmbeddedResource("IntelSSD2500rFW.irmfuu_7.0.2_win32.exe", toolPath);
 
-								if (!File.Exists(smartmonToolPath))
+								if (!File.Exists(toolPath))
 								{
-									Log.Write("File extract failed to \"{0}\".", "", LogLevel.Error, smartmonToolPath);
+									Log.Write("File extract failed to \"{0}\".", "", LogLevel.Error, toolPath);
 									return ERROR_EXCEPTION;
 								}
 
@@ -224,7 +224,7 @@ namespace IntelSSD2500rFW
 								// Run firmware update
 								process = new Process();
 
-								process.StartInfo.FileName = smartmonToolPath;
+								process.StartInfo.FileName = toolPath;
 								process.StartInfo.CreateNoWindow = true;
 								process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 
@@ -236,7 +236,7 @@ namespace IntelSSD2500rFW
 
 								if (!exited)
 								{
-									Log.Write("{0} timed out after 30 seconds.", "", LogLevel.Error, Path.GetFileName(smartmonToolPath));
+									Log.Write("{0} timed out after 30 seconds.", "", LogLevel.Error, Path.GetFileName(toolPath));
 									return ERROR_TOOL_FAILURE;
 								}
 
