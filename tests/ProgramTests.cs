@@ -9,13 +9,13 @@ namespace IntelSSD2500rFW.Tests
 	/// Starts the built exe with mono as a user does; the tests of one class never run in parallel,
 	/// which the helper directory beside the exe needs.
 	/// </summary>
-	public class JobTests : IDisposable
+	public class ProgramTests : IDisposable
 	{
 		static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IntelSSD2500rFW.exe");
 		readonly string workDirectory = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 		string output;
 
-		public JobTests()
+		public ProgramTests()
 		{
 			Directory.CreateDirectory(workDirectory);
 		}
